@@ -177,7 +177,7 @@ namespace CombineColonistsMod
         {
             // The null-conditional chain gives null for a missing pawn, health tracker or hediff
             // set, and comparing with true turns that into false.
-            return pawn?.health?.hediffSet?.HasHediff(ColonistMergerDefOf.SolbeVo_ParadoxicalDissonance) == true;
+            return pawn?.health?.hediffSet?.HasHediff(ColonistMergerDefOf.SilkCircuit_ParadoxicalDissonance) == true;
         }
 
         /// <summary>
@@ -774,8 +774,8 @@ namespace CombineColonistsMod
             newColonist.ageTracker.AgeChronologicalTicks = newColonist.ageTracker.AgeBiologicalTicks;
 
             // cumulative (true) vs best‑of (false)
-            bool cumulative = (ColonistMergerMod.Settings?.skillMergeMode ?? ColonistMergerSettings.SkillMergeMode.Cumulative) ==
-                              ColonistMergerSettings.SkillMergeMode.Cumulative;
+            bool cumulative = (ColonistMergerMod.Settings?.skillMergeMode ?? SkillMergeMode.SumXp) ==
+                              SkillMergeMode.SumXp;
 
             // Missing settings fall back to Cumulative. Every skill def is visited, and each one
             // reads the same skill from both originals.
@@ -823,12 +823,12 @@ namespace CombineColonistsMod
             // ------------------------------------------------------------
             // Wipe *all* conditions and give the hybrid only the Paradox
             // ------------------------------------------------------------
-            RemoveAllHediffsExcept(newColonist, ColonistMergerDefOf.SolbeVo_ParadoxicalDissonance);
+            RemoveAllHediffsExcept(newColonist, ColonistMergerDefOf.SilkCircuit_ParadoxicalDissonance);
             // Every other generated condition is removed first and then this def is added, so
             // HasParadoxicalDissonance holds for the hybrid and GetMergeCandidates leaves it out
             // of later merges.
             newColonist.health.AddHediff(
-                ColonistMergerDefOf.SolbeVo_ParadoxicalDissonance,
+                ColonistMergerDefOf.SilkCircuit_ParadoxicalDissonance,
                 null, null, null);
 
             // Destroys the generated pawn's own starting gear so the hybrid spawns with nothing;
