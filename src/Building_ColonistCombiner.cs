@@ -1287,10 +1287,31 @@ namespace CombineColonistsMod
 
         public override IEnumerable<Gizmo> GetGizmos()
         {
-            // Passes the base building's gizmos through unchanged and adds none of its own.
+            // Passes the base building's gizmos through, then the merge command while idle or the
+            // cancel command while a merge is under way.
             foreach (Gizmo gizmo in base.GetGizmos())
             {
                 yield return gizmo;
+            }
+            if (!isCombining)
+            {
+                yield return new Command_Action
+                {
+                    defaultLabel = "ColonistMerger_Command_Merge".Translate(),
+                    defaultDesc = "ColonistMerger_Command_MergeDesc".Translate(),
+                    icon = ColonistMergerTextures.MergeIcon,
+                    action = OpenColonistSelectionMenu
+                };
+            }
+            else
+            {
+                yield return new Command_Action
+                {
+                    defaultLabel = "ColonistMerger_Command_Cancel".Translate(),
+                    defaultDesc = "ColonistMerger_Command_CancelDesc".Translate(),
+                    icon = ColonistMergerTextures.CancelIcon,
+                    action = CancelCombination
+                };
             }
         }
     }

@@ -427,7 +427,11 @@ namespace Verse
             foreach (string file in Directory.Exists(asmDir) ? Directory.GetFiles(asmDir, "*.dll") : new string[0])
             {
                 string name = AssemblyName.GetAssemblyName(file).Name;
-                modAssemblies.Add(AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(file));
+                Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+                // A host that references the mod already holds it in its own folder: load that copy, so types stay one.
+                try { loaded = loaded ?? Assembly.Load(name); }
+                catch (FileNotFoundException) { loaded = Assembly.LoadFrom(file); }
+                modAssemblies.Add(loaded);
             }
             DirectXmlLoader.assemblies.AddRange(modAssemblies);
 

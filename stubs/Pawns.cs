@@ -382,7 +382,11 @@ namespace RimWorld
     public class TraitSet
     {
         public readonly List<Trait> allTraits = new List<Trait>();
-        public void GainTrait(Trait trait, bool suppressConflicts = false) => allTraits.Add(trait);
+        /// <summary>A pawn holds each trait def once; a second one of the same def is not gained.</summary>
+        public void GainTrait(Trait trait, bool suppressConflicts = false)
+        {
+            if (!allTraits.Any(t => t.def == trait.def)) allTraits.Add(trait);
+        }
         public void RemoveTrait(Trait trait, bool unsuppressConflicts = false) => allTraits.Remove(trait);
     }
 }
