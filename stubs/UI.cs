@@ -31,10 +31,10 @@ namespace Verse
         public bool TryRemove(Window window) => Windows.Remove(window);
         public T WindowOfType<T>() where T : Window => Windows.OfType<T>().FirstOrDefault();
 
-        /// <summary>One frame: each open window draws its contents, then its close button ("Close") and close X ("X").</summary>
+        /// <summary>One frame, topmost window first so it takes a click before those below: each draws its contents, then its close button ("Close") and close X ("X").</summary>
         public void Draw()
         {
-            foreach (Window window in Windows.ToList())
+            foreach (Window window in Enumerable.Reverse(Windows.ToList()))
             {
                 if (!Windows.Contains(window)) continue;
                 Vector2 size = window.InitialSize;
