@@ -109,6 +109,13 @@ namespace CombineColonistsMod.Tests
             for (int i = 0; i < ticks; i++) Find.TickManager.DoSingleTick();
         }
 
+        public static void TickUntilCountdown()
+        {
+            var overlay = MergerDef.comps.OfType<CompProperties_OverlayEffect>().Single();
+            for (int i = 0; i < 5000 && !overlay.ShouldDrawOverlay; i++) Find.TickManager.DoSingleTick();
+            Assert.True(overlay.ShouldDrawOverlay, "the countdown never began");
+        }
+
         public static int TickUntilIdle()
         {
             int ticks = 0;

@@ -67,7 +67,7 @@ namespace CombineColonistsMod.Tests
                 Graphics.Draws.Select(d => d.material.mainTexture.name));
 
             Merge(Colonist("Alice", 13), Colonist("Robert", 14));
-            while (!MergerDef.comps.OfType<CompProperties_OverlayEffect>().Single().ShouldDrawOverlay) Tick(1);
+            TickUntilCountdown();
             Graphics.Draws.Clear();
             Merger.Draw();
             Merger.Draw();
@@ -173,7 +173,7 @@ namespace CombineColonistsMod.Tests
             Assert.Equal(6, TestMap.listerThings.AllThings.Count(t => t is Apparel || t.def.defName == "Gun_Pistol"));
             Assert.True(TestMap.listerThings.AllThings.OfType<Apparel>().All(t => t.Position.z <= 7));
 
-            while (!MergerDef.comps.OfType<CompProperties_OverlayEffect>().Single().ShouldDrawOverlay) Tick(1);
+            TickUntilCountdown();
             Assert.Equal(Merger.Position + new IntVec3(1, 0, 0), a.Position);
             Assert.Equal(Merger.Position + new IntVec3(2, 0, 0), b.Position);
             Tick(478);
