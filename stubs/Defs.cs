@@ -34,6 +34,7 @@ namespace Verse
     }
 
     public enum TickerType { Never, Normal }
+    public enum ThingCategory { None, Building }
     public enum BackstorySlot { Childhood, Adulthood }
 
     [Flags]
@@ -42,6 +43,7 @@ namespace Verse
     public class GraphicData
     {
         public string texPath;
+        public Type graphicClass;
         public Vector2 drawSize = new Vector2(1f, 1f);
     }
 
@@ -66,6 +68,8 @@ namespace Verse
     public class ThingDef : BuildableDef
     {
         public Type thingClass = typeof(ThingWithComps);
+        public ThingCategory category;
+        public bool selectable;
         public TickerType tickerType;
         public IntVec2 size = new IntVec2(1, 1);
         public GraphicData graphicData;
@@ -188,8 +192,11 @@ namespace Verse
         public static Def FindDef(Type type, string defName) =>
             allDefs.LastOrDefault(d => type.IsInstanceOfType(d) && d.defName == defName);
 
+        /// <summary>The game's own namespaces: a bare name finds a type only in these; any other type needs its full name.</summary>
+        private static readonly string[] GameNamespaces = { "Verse", "Verse.AI", "Verse.AI.Group", "RimWorld", "RimWorld.Planet" };
+
         internal static Type FindType(string name) =>
-            assemblies.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.FullName == name || t.Name == name);
+            assemblies.SelectMany(a => a.GetTypes()).FirstOrDefault(t => t.FullName == name || t.Name == name && GameNamespaces.Contains(t.Namespace));
 
         public static void LoadDefs(XDocument doc)
         {
@@ -256,7 +263,13 @@ namespace Verse
             else if (type.IsClass && type != typeof(string))
             {
                 string className = el.Attribute("Class")?.Value;
-                object obj = Activator.CreateInstance(className != null ? FindType(className) : type);
+                Type objType = className != null ? FindType(className) : type;
+                if (objType == null)
+                {
+                    Log.Error($"Unknown type {className}.");
+                    return;
+                }
+                object obj = Activator.CreateInstance(objType);
                 Fill(obj, el, resolvers);
                 set(obj);
             }

@@ -120,7 +120,7 @@ namespace Verse
 
         internal void InitializeComps()
         {
-            foreach (CompProperties props in def.comps)
+            foreach (CompProperties props in def.comps.Where(p => p != null))
             {
                 var comp = (ThingComp)Activator.CreateInstance(props.compClass);
                 comp.parent = this;
@@ -162,7 +162,6 @@ namespace Verse
     public class CompProperties_Power : CompProperties
     {
         public float basePowerConsumption;
-        public CompProperties_Power() { compClass = typeof(CompPowerTrader); }
     }
 
     /// <summary>Draws basePowerConsumption from the grid (a negative output); the host switches it on and off.</summary>
@@ -372,6 +371,9 @@ namespace Verse
             Graphics.Draws.Clear();
         }
     }
+
+    /// <summary>The graphic class a def names for a single texture; drawing reads graphicData's texPath directly.</summary>
+    public class Graphic_Single { }
 
     public static class MaterialPool
     {
