@@ -1141,7 +1141,7 @@ namespace CombineColonistsMod
         }
 
         /// <summary>
-        /// At most two traits are picked at random from both originals' traits after Distinct. All
+        /// At most two traits are picked at random from both originals' traits, one per def. All
         /// of the new pawn's generated traits are removed first, then fresh Trait objects copy each
         /// chosen def, degree and ScenForced. If neither original has any traits, the generated
         /// ones stay.
@@ -1155,7 +1155,7 @@ namespace CombineColonistsMod
             {
                 return;
             }
-            traitPool = traitPool.Distinct().ToList();
+            traitPool = traitPool.GroupBy(t => t.def).Select(g => g.First()).ToList();
             List<Trait> selectedTraits = traitPool.OrderBy(_ => Rand.Value).Take(2).ToList();
             foreach (Trait t in newColonist.story.traits.allTraits.ToList())
             {
@@ -1218,7 +1218,7 @@ namespace CombineColonistsMod
                     // Facing is set on every tick the pawn stands on its cell.
                     colonist1.Rotation = Rot4.South;
                 }
-                else if (colonist1 != null && colonist1.CurJob.def != JobDefOf.Goto)
+                else if (colonist1 != null && colonist1.CurJob?.def != JobDefOf.Goto)
                 {
                     // every time we’re *not* on spot1,
                     // ordering another Goto repairs the path on the very next tick.
@@ -1238,7 +1238,7 @@ namespace CombineColonistsMod
 
                     colonist2.Rotation = Rot4.South;
                 }
-                else if (colonist2 != null && colonist2.CurJob.def != JobDefOf.Goto)
+                else if (colonist2 != null && colonist2.CurJob?.def != JobDefOf.Goto)
                 {
                     // same fix for colonist2
                     Job fix = JobMaker.MakeJob(JobDefOf.Goto, expectedPos2);
@@ -1259,6 +1259,12 @@ namespace CombineColonistsMod
             // 4) If waitingForCombination == true, decrement countdown & combine if ready
             if (waitingForCombination)
             {
+                // A pawn that is gone, died or went down since it arrived can no longer be merged.
+                if (colonist1 == null || colonist2 == null || colonist1.Dead || colonist1.Downed || colonist2.Dead || colonist2.Downed)
+                {
+                    CancelCombination();
+                    return;
+                }
                 // Example: the countdown starts at 480 and is first decremented in the arrival
                 // tick, so it reaches 0 and the merge runs on the 480th tick counting that one. A
                 // countdown already at 0 is never decremented, so the merge would not run.

@@ -79,6 +79,7 @@ namespace CombineColonistsMod
         /// </summary>
         private float pulseAlpha = 1.0f;
         private bool pulseIncreasing = true;
+        private MoteBubble ringMote;
         /// <summary>
         /// One block is shared by every instance; this works because each draw sets the colour just
         /// before its own DrawMesh call.
@@ -112,13 +113,13 @@ namespace CombineColonistsMod
                 propBlock
             );
 
-            if (Props.GlowingRingEffect)
+            if (Props.GlowingRingEffect && (ringMote == null || ringMote.Destroyed))
             {
                 // Attaches a thought-bubble mote to the building and spawns it at the building's
-                // cell.
+                // cell; a new one is made only once the last one is gone.
                 MoteBubble mote = (MoteBubble)ThingMaker.MakeThing(ThingDefOf.Mote_ThoughtGood);
                 mote.Attach(new TargetInfo(parent));
-                GenSpawn.Spawn(mote, parent.Position, parent.Map);
+                ringMote = (MoteBubble)GenSpawn.Spawn(mote, parent.Position, parent.Map);
             }
         }
 

@@ -40,7 +40,8 @@ namespace CombineColonistsMod.Tests
             UnityEngine.Random.InitState(7);
             Log.Messages.Clear();
             TooltipHandler.Tips.Clear();
-            MergerDef.comps.OfType<CompProperties_OverlayEffect>().Single().ShouldDrawOverlay = false;
+            var overlay = MergerDef.comps.OfType<CompProperties_OverlayEffect>().Single();
+            overlay.ShouldDrawOverlay = overlay.GlowingRingEffect = false;
             MergerMod = new ColonistMergerMod(Content);
             TestMap = new Map();
             Merger = null;

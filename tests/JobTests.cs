@@ -69,8 +69,10 @@ namespace CombineColonistsMod.Tests
             Merge(Colonist("Alice", 13), Colonist("Robert", 14));
             TickUntilCountdown();
             Graphics.Draws.Clear();
+            MergerDef.comps.OfType<CompProperties_OverlayEffect>().Single().GlowingRingEffect = true;
             Merger.Draw();
             Merger.Draw();
+            Assert.Single(TestMap.listerThings.AllThings.OfType<MoteBubble>());
             var pulses = Graphics.Draws.Where(d => d.material.mainTexture.name == "UI/Overlays/QuestionMark").Select(d => d.color.Value.a).ToList();
             Assert.Equal(2, pulses.Count);
             Assert.NotEqual(pulses[0], pulses[1]);
