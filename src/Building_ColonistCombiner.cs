@@ -729,16 +729,16 @@ namespace CombineColonistsMod
                 fiDisabled.SetValue(newColonist.story, (WorkTags)0);
             }
 
-            NameTriple firstentName = colonist1.Name as NameTriple;
-            NameTriple secondentName = colonist2.Name as NameTriple;
+            NameTriple name1 = colonist1.Name as NameTriple;
+            NameTriple name2 = colonist2.Name as NameTriple;
 
             // NameTriple parts are preferred; a pawn with another name type, or an empty part,
             // falls back to ToStringShort for the first name and to the first name itself for the
             // last name.
-            string first1 = !string.IsNullOrEmpty(firstentName?.First) ? firstentName.First : colonist1.Name.ToStringShort;
-            string last1 = !string.IsNullOrEmpty(firstentName?.Last) ? firstentName.Last : first1;
-            string first2 = !string.IsNullOrEmpty(secondentName?.First) ? secondentName.First : colonist2.Name.ToStringShort;
-            string last2 = !string.IsNullOrEmpty(secondentName?.Last) ? secondentName.Last : first2;
+            string first1 = !string.IsNullOrEmpty(name1?.First) ? name1.First : colonist1.Name.ToStringShort;
+            string last1 = !string.IsNullOrEmpty(name1?.Last) ? name1.Last : first1;
+            string first2 = !string.IsNullOrEmpty(name2?.First) ? name2.First : colonist2.Name.ToStringShort;
+            string last2 = !string.IsNullOrEmpty(name2?.Last) ? name2.Last : first2;
 
             string newFirstName = GenerateHybridName(first1, first2);
             string newLastName = GenerateHybridLastName(last1, last2);
