@@ -726,7 +726,7 @@ namespace CombineColonistsMod
             // setting it to no tags; if the field is not found the step is skipped.
             if (fiDisabled != null)
             {
-                fiDisabled.SetValue(newColonist.story, (WorkTags)0);
+                fiDisabled.SetValue(newColonist.story, WorkTags.None);
             }
 
             NameTriple name1 = colonist1.Name as NameTriple;
@@ -768,7 +768,7 @@ namespace CombineColonistsMod
                                 colonist2.ageTracker.AgeBiologicalYears) / 2;
             // Example: 30 and 45 years give 75 / 2 = 37 by integer division, so 37 × 3,600,000 =
             // 133,200,000 ticks.
-            newColonist.ageTracker.AgeBiologicalTicks = (long)(averageYears * 3600000); // 60 000 ticks per day × 60 days per year = 3 600 000 ticks per year
+            newColonist.ageTracker.AgeBiologicalTicks = averageYears * 3600000; // 60 000 ticks per day × 60 days per year = 3 600 000 ticks per year
             // Chronological age is set equal to biological, so the hybrid has no extra
             // chronological years.
             newColonist.ageTracker.AgeChronologicalTicks = newColonist.ageTracker.AgeBiologicalTicks;
@@ -811,7 +811,7 @@ namespace CombineColonistsMod
 
                 // Passion is the higher of the two compared as integers and cast back, so one
                 // passionate original is enough.
-                targetSkill.passion = (Passion)(byte)Mathf.Max(
+                targetSkill.passion = (Passion)Mathf.Max(
                     skillA != null ? (int)skillA.passion : 0,
                     skillB != null ? (int)skillB.passion : 0);
             }
@@ -827,9 +827,7 @@ namespace CombineColonistsMod
             // Every other generated condition is removed first and then this def is added, so
             // HasParadoxicalDissonance holds for the hybrid and GetMergeCandidates leaves it out
             // of later merges.
-            newColonist.health.AddHediff(
-                ColonistMergerDefOf.SilkCircuit_ParadoxicalDissonance,
-                null, null, null);
+            newColonist.health.AddHediff(ColonistMergerDefOf.SilkCircuit_ParadoxicalDissonance);
 
             // Destroys the generated pawn's own starting gear so the hybrid spawns with nothing;
             // the originals' gear was already dropped by StartColonistCombination.
@@ -1044,7 +1042,7 @@ namespace CombineColonistsMod
         private static void ApplyTotalXp(SkillRecord skill, float totalXp)
         {
             int lvl = 0;
-            while (lvl < RimWorld.SkillRecord.MaxLevel)
+            while (lvl < SkillRecord.MaxLevel)
             {
                 float req = SkillRecord.XpRequiredToLevelUpFrom(lvl);
                 if (totalXp < req)
@@ -1055,7 +1053,7 @@ namespace CombineColonistsMod
             }
 
             skill.Level = lvl;
-            skill.xpSinceLastLevel = lvl >= RimWorld.SkillRecord.MaxLevel ? 0f : totalXp;
+            skill.xpSinceLastLevel = lvl >= SkillRecord.MaxLevel ? 0f : totalXp;
         }
 
         /// <summary>

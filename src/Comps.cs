@@ -41,9 +41,8 @@ namespace CombineColonistsMod
 
             // Only y is replaced: x and z come from the parent's position plus the offset, while
             // the altitude comes from a layer, lowered by 0.05.
-            float drawAlt = ((AltitudeLayer)17).AltitudeFor() - 0.05f;
             Vector3 drawPos = parent.DrawPos + Props.overlayOffset;
-            drawPos.y = drawAlt;
+            drawPos.y = ((AltitudeLayer)17).AltitudeFor() - 0.05f;
 
             Material overlayMat = MaterialPool.MatFrom(Props.overlayTexturePath, ShaderDatabase.TransparentPostLight);
 
