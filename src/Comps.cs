@@ -118,7 +118,8 @@ namespace CombineColonistsMod
                 // cell; a new one is made only once the last one is gone.
                 MoteBubble mote = (MoteBubble)ThingMaker.MakeThing(ThingDefOf.Mote_ThoughtGood);
                 mote.Attach(new TargetInfo(parent));
-                ringMote = (MoteBubble)GenSpawn.Spawn(mote, parent.Position, parent.Map);
+                GenSpawn.Spawn(mote, parent.Position, parent.Map);
+                ringMote = mote;
             }
         }
 
